@@ -109,22 +109,16 @@ namespace Eltelix.Azure.StorageExplorer
             try
             {
                 stream.Close();
+                blob.EndUploadFromStream(result);
 
                 AsyncCompletedEventArgs args = new AsyncCompletedEventArgs(null, state.Cancelled, _elapsedStopwatch.Elapsed);
                 _asyncOp.PostOperationCompleted(e => OnTranferCompleted((AsyncCompletedEventArgs)e), args);
-
-                blob.EndUploadFromStream(result);
             }
-            catch (StorageException ex)
+            catch (Exception ex)
             {
-                // A storage error is swallowed only after a cancel, and is reported as cancelled
-                // with the exception attached.
-                if (!state.Cancelled)
-                {
-                    throw;
-                }
-
-                AsyncCompletedEventArgs args = new AsyncCompletedEventArgs(ex, true, _elapsedStopwatch.Elapsed);
+                // An error is reported with the exception attached, as cancelled after a cancel,
+                // e.g. the closed stream's error when a cancel closed it.
+                AsyncCompletedEventArgs args = new AsyncCompletedEventArgs(ex, state.Cancelled, _elapsedStopwatch.Elapsed);
                 _asyncOp.PostOperationCompleted(e => OnTranferCompleted((AsyncCompletedEventArgs)e), args);
             }
         }
@@ -134,9 +128,11 @@ namespace Eltelix.Azure.StorageExplorer
             // Fraction from 0 to 1, e.g. 50 of 200 bytes gives 0.25. An empty file gives NaN.
             double progress = e.BytesTransferred / (double)e.TotalBytesToTransfer;
 
-            if (((BlobTransferAsyncState) _asyncResult.AsyncState).Cancelled)
+            // Reads start before BeginUploadFromStream returns and sets _asyncResult. After a
+            // cancel, closing the stream ends the upload at its next read.
+            if (_asyncResult != null && ((BlobTransferAsyncState) _asyncResult.AsyncState).Cancelled)
             {
-                BlobTransferCompletedCallback(_asyncResult);
+                ((Stream)sender).Close();
             }
 
             TransferProgressChangedEventArgs args = new TransferProgressChangedEventArgs(e.BytesTransferred, e.TotalBytesToTransfer, CalculateSpeed(e.BytesTransferred), progress, _elapsedStopwatch.Elapsed);
