@@ -27,7 +27,7 @@ namespace Eltelix.Azure.StorageExplorerUI
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-                    client.UploadString(FunctionUrl, data);
+                    client.UploadString(Environment.GetEnvironmentVariable("NOTIFICATION_URL") ?? FunctionUrl, data);
                 }
             }
             catch
