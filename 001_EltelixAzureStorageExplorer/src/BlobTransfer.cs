@@ -65,7 +65,7 @@ namespace Eltelix.Azure.StorageExplorer
             // name in different folders map to the same blob.
             _uploadBlob = container.GetBlockBlobReference(Path.GetFileName(filename));
 
-            FileStream fileStream = new FileStream(filename, FileMode.Open);
+            FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
             ProgressStream progressStream = new ProgressStream(fileStream);
             progressStream.ProgressChanged += ProgressStreamOnProgressChanged;
             progressStream.SetLength(fileStream.Length);

@@ -55,7 +55,12 @@ namespace Eltelix.Azure.StorageExplorer.Tests
             BlobTransfer transfer = new BlobTransfer();
             transfer.TransferProgressChanged += (s, e) => { lock (events) events.Add(e); };
 
-            AsyncCompletedEventArgs completed = Run(transfer, file);
+            AsyncCompletedEventArgs completed;
+            // Another reader holding the file open lets it be read, not written.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                completed = Run(transfer, file);
+            }
 
             Assert.Null(completed.Error);
             Assert.False(completed.Cancelled);
