@@ -18,7 +18,6 @@ namespace Eltelix.Azure.StorageExplorer
         public ProgressStream(Stream stream)
         {
             _stream = stream;
-            _length = stream.Length;
         }
 
         public override bool CanRead => _stream.CanRead;

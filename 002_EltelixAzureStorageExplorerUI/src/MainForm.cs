@@ -93,7 +93,7 @@ namespace Eltelix.Azure.StorageExplorerUI
 
         private void OnTransferProgressChanged(object sender, TransferProgressChangedEventArgs e)
         {
-            _progressBar.Value = (int)(100 * e.BytesTransferred / Math.Max(1, e.TotalBytesToTransfer));
+            _progressBar.Value = (int)(100 * e.Progress);
             _statusLabel.Text = $"{e.Progress:P0}, {e.BytesPerSecond / 1024:N0} KB/s, {e.TimeRemaining} left";
         }
 
