@@ -112,14 +112,14 @@ namespace Eltelix.Azure.StorageExplorer
                 blob.EndUploadFromStream(result);
 
                 AsyncCompletedEventArgs args = new AsyncCompletedEventArgs(null, state.Cancelled, _elapsedStopwatch.Elapsed);
-                _asyncOp.PostOperationCompleted(e => OnTranferCompleted((AsyncCompletedEventArgs)e), args);
+                _asyncOp.PostOperationCompleted(e => OnTransferCompleted((AsyncCompletedEventArgs)e), args);
             }
             catch (Exception ex)
             {
                 // An error is reported with the exception attached, as cancelled after a cancel,
                 // e.g. the closed stream's error when a cancel closed it.
                 AsyncCompletedEventArgs args = new AsyncCompletedEventArgs(ex, state.Cancelled, _elapsedStopwatch.Elapsed);
-                _asyncOp.PostOperationCompleted(e => OnTranferCompleted((AsyncCompletedEventArgs)e), args);
+                _asyncOp.PostOperationCompleted(e => OnTransferCompleted((AsyncCompletedEventArgs)e), args);
             }
         }
 
@@ -175,7 +175,7 @@ namespace Eltelix.Azure.StorageExplorer
             TransferProgressChanged?.Invoke(this, args);
         }
 
-        private void OnTranferCompleted(AsyncCompletedEventArgs args)
+        private void OnTransferCompleted(AsyncCompletedEventArgs args)
         {
             TransferCompleted?.Invoke(this, args);
         }
