@@ -47,13 +47,12 @@ namespace Eltelix.Azure.StorageExplorer
 
             // A flat listing includes blobs under virtual directories. Only block blobs are kept.
             return container.ListBlobs(useFlatBlobListing:true)
-                .Where(b => b is CloudBlockBlob)
-                .Select(b => new { iListBlobItem = b, blockBlob = (CloudBlockBlob)b})
+                .OfType<CloudBlockBlob>()
                 .Select(b => new BlobInfo
                 {
-                    Name = b.blockBlob.Name,
-                    DateModified = b.blockBlob.Properties.LastModified,
-                    Size = b.blockBlob.Properties.Length
+                    Name = b.Name,
+                    DateModified = b.Properties.LastModified,
+                    Size = b.Properties.Length
                 }).ToList();
         }
 
