@@ -101,7 +101,7 @@ namespace Eltelix.Azure.StorageExplorer
 
             ICloudBlob blob = state.Blob;
 
-            ProgressStream stream = (ProgressStream)state.Stream;
+            Stream stream = state.Stream;
             // Stopped first so the elapsed time in the completion event is final.
             _elapsedStopwatch.Stop();
 
